@@ -33,8 +33,9 @@ namespace WpfApp5
             text = text.Replace("*", "");
             text = text.Replace("\\", "");
             text = text.Replace("\"", "");
-            // Only the Environment.NewLine sequence is removed; a lone \n or \r in the text stays.
-            text = text.Replace(System.Environment.NewLine, "");
+            // \r と \n をそれぞれ削除する（\r\n も消える）
+            text = text.Replace("\r", "");
+            text = text.Replace("\n", "");
             return text;
         }
     }

@@ -36,7 +36,9 @@ namespace WpfApp5.Tests
         [Fact]
         public void kinshi_kansu_は改行を除く()
         {
-            Assert.Equal("AB", kinshi_class.kinshi_kansu("A" + System.Environment.NewLine + "B"));
+            Assert.Equal("AB", kinshi_class.kinshi_kansu("A\nB"));
+            Assert.Equal("AB", kinshi_class.kinshi_kansu("A\rB"));
+            Assert.Equal("AB", kinshi_class.kinshi_kansu("A\r\nB"));
         }
     }
 }
