@@ -131,5 +131,14 @@ namespace WpfApp5
             //web_down_classが実行中のaria2cを止める
             stop_flag = false;
         }
+
+        //*********************設定ボタン*************************
+        private void Button_Click_setting(object sender, RoutedEventArgs e)
+        {
+            //閉じる時にWindow1が設定を保存する。次の開始から使われる
+            Window1 setting_window = new Window1();
+            setting_window.Owner = this;
+            setting_window.ShowDialog();
+        }
     }
 }
