@@ -20,7 +20,7 @@ namespace WpfApp5
 {
     class kinshi_class
     {
-        //ファイル名に使えない「\ / : * ? " < > |」の記号と改行を削除する関数
+        //ファイル名に使えない「\ / : * ? " < > |」の記号と改行とタブを削除する関数
         public static string kinshi_kansu(string text)
         {
             text = System.Web.HttpUtility.HtmlDecode(text);
@@ -36,6 +36,7 @@ namespace WpfApp5
             // \r と \n をそれぞれ削除する（\r\n も消える）
             text = text.Replace("\r", "");
             text = text.Replace("\n", "");
+            text = text.Replace("\t", "");
             return text;
         }
     }
@@ -280,13 +281,14 @@ namespace WpfApp5
             }
             _Form1.Dispatcher.Invoke(new del_mes(_Form1.textbox_add), url + "をダウンロードします。", 2);
             string Arguments = "";
+            Process prr = null;
             
             try
             {
                 //コマンド
                 string arg_url = url.Replace("\"", "%22");
                 Arguments = QuoteArgument(arg_url) + " -o " + QuoteArgument(hozon_path);
-                var prr = new Process();
+                prr = new Process();
                 prr.StartInfo.FileName = "aria2c.exe";
                 prr.StartInfo.Arguments = Arguments;
                 prr.StartInfo.UseShellExecute = false;
@@ -309,23 +311,36 @@ namespace WpfApp5
                     }
 
                     // The loop checks stop_flag about once a second. When the flag is false the
-                    // download process is killed and the method returns at once, so neither the
-                    // WebClient fallback nor the lost.txt entry runs for a stopped download.
+                    // download process is killed, its partial file is deleted so that a later run
+                    // does not skip it, and the method returns at once, so neither the WebClient
+                    // fallback nor the lost.txt entry runs for a stopped download.
                     if (!_Form1.stop_flag)
                     {
                         prr.Kill();
+                        //途中のファイルを残すと次回スルーされるので消す
+                        prr.WaitForExit();
+                        File.Delete(hozon_path);
                         return;
                     }
+                }
+                //aria2cが失敗したら途中のファイルを消してWebClientで落とし直す
+                if (prr.ExitCode != 0)
+                {
+                    File.Delete(hozon_path);
                 }
             }
             catch (Exception er)
             {
                 Console.WriteLine(er.Message + er.StackTrace);
             }
+            finally
+            {
+                prr?.Dispose();
+            }
 
-            // The file's presence is the only test of success. The process exit code is never
-            // read, so if aria2c is missing, fails to start or exits without writing the file, the
-            // WebClient fallback runs.
+            // The file's presence is the test of success. A nonzero aria2c exit code deletes the
+            // partial file above, so if aria2c is missing, fails to start, fails or exits without
+            // writing the file, the WebClient fallback runs.
             if (!File.Exists(hozon_path))
             {
                 // aria2.exeが無ければ　WebClientでダウンロード
@@ -369,6 +384,7 @@ namespace WpfApp5
                 return;
             }
             string Arguments = "";
+            Process prr = null;
             
             try
             {
@@ -379,7 +395,7 @@ namespace WpfApp5
                 // number for the argument list to parse.
                 Arguments = QuoteArgument(arg_url) + " -x" + th_su_st + " -o " + QuoteArgument(hozon_path);
                 Console.WriteLine("コマンド" + Arguments);
-                var prr = new Process();
+                prr = new Process();
                 prr.StartInfo.FileName = "aria2c.exe";
                 prr.StartInfo.Arguments = Arguments;
                 prr.StartInfo.UseShellExecute = false;
@@ -404,14 +420,26 @@ namespace WpfApp5
                     if (!_Form1.stop_flag)
                     {
                         prr.Kill();
+                        //途中のファイルを残すと次回スルーされるので消す
+                        prr.WaitForExit();
+                        File.Delete(hozon_path);
                         return;
                     }
+                }
+                //aria2cが失敗したら途中のファイルを消してWebClientで落とし直す
+                if (prr.ExitCode != 0)
+                {
+                    File.Delete(hozon_path);
                 }
 
             }
             catch (Exception er)
             {
                 Console.WriteLine(er.Message + er.StackTrace);
+            }
+            finally
+            {
+                prr?.Dispose();
             }
 
             if (!System.IO.File.Exists(hozon_path))
@@ -451,6 +479,7 @@ namespace WpfApp5
             string web_text = "";
             WebClient web_syoki_kan = new WebClient();
             string chan_str = "EUC-JP";
+            Stream st = null;
             // The checks run in order and the last match wins. Any URL that matches none of them
             // is read as EUC-JP.
             if (Regex.IsMatch(url, "site-one.example", RegexOptions.IgnoreCase))
@@ -467,7 +496,7 @@ namespace WpfApp5
             }
             try
             {
-                Stream st = web_syoki_kan.OpenRead(url);
+                st = web_syoki_kan.OpenRead(url);
                 //文字コードを指定して、StreamReaderを作成
                 StreamReader sr = new StreamReader(st, Encoding.GetEncoding(chan_str));
 
@@ -485,6 +514,12 @@ namespace WpfApp5
             catch (Exception er)
             {
                 _Form1.Dispatcher.Invoke(new del_mes(_Form1.textbox_add), er.Message + er.StackTrace, 2);
+            }
+            finally
+            {
+                //エラーの時も閉じる
+                st?.Close();
+                web_syoki_kan.Dispose();
             }
 
             // On any failure an empty string is returned and the error is shown in the window, so
@@ -538,10 +573,9 @@ namespace WpfApp5
 
         void save_config_file()
         {
-            // The settings are saved only when this exact config file exists in the current
-            // directory. OpenExeConfiguration still resolves the file from the running exe, so the
-            // check and the write can refer to different files when the working directory differs.
-            if (System.IO.File.Exists("./クラシック音楽flac＆mp3ダウンローダGUI.exe.Config"))
+            // The settings are saved only when the running exe's config file exists, the same file
+            // that OpenExeConfiguration writes, whatever the working directory.
+            if (System.IO.File.Exists(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile))
             {
                 try
                 {
@@ -575,7 +609,7 @@ namespace WpfApp5
 
         void read_config_file()
         {
-            if (System.IO.File.Exists("./クラシック音楽flac＆mp3ダウンローダGUI.exe.Config"))
+            if (System.IO.File.Exists(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile))
             {
                 try
                 {

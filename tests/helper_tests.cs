@@ -34,11 +34,12 @@ namespace WpfApp5.Tests
         }
 
         [Fact]
-        public void kinshi_kansu_は改行を除く()
+        public void kinshi_kansu_は改行とタブを除く()
         {
             Assert.Equal("AB", kinshi_class.kinshi_kansu("A\nB"));
             Assert.Equal("AB", kinshi_class.kinshi_kansu("A\rB"));
             Assert.Equal("AB", kinshi_class.kinshi_kansu("A\r\nB"));
+            Assert.Equal("AB", kinshi_class.kinshi_kansu("A\tB"));
         }
     }
 }
