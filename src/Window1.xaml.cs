@@ -92,7 +92,6 @@ namespace WpfApp5
                 {
                     var appSettings = ConfigurationManager.AppSettings;
                     string[] all_tou = { };
-                    bool_to_text bhora = new bool_to_text();
                     all_tou = appSettings.GetValues("タイトル名のカッコの英文を除去");
                     // GetValues returns null for a missing key, so indexing [0] throws. The catch
                     // then stops the load, and the later controls keep their XAML defaults.

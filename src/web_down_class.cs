@@ -501,8 +501,7 @@ namespace WpfApp5
                 StreamReader sr = new StreamReader(st, Encoding.GetEncoding(chan_str));
 
                 //読み取り
-                string s = sr.ReadToEnd();
-                web_text = s;
+                web_text = sr.ReadToEnd();
                 web_syoki_kan.Dispose();
                 sr.Close();//閉じる
                 st.Close();
